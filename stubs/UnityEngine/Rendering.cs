@@ -229,6 +229,8 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         Color[] pixels;
+        /// <summary>Host: the pixels as last uploaded by Apply (what the graphics card would show).</summary>
+        public Color[] Uploaded { get; private set; }
         public int width { get; private set; }
         public int height { get; private set; }
 
@@ -262,6 +264,6 @@ namespace UnityEngine
 
         public Color[] GetPixels() => pixels.ToArray();
         public void SetPixels(Color[] colors) => pixels = colors.ToArray();
-        public void Apply() { }
+        public void Apply() => Uploaded = pixels.ToArray();
     }
 }
