@@ -102,9 +102,10 @@ public class LifeTests
     }
 
     [Fact]
-    public void ACrawlingPlayerUnderCoverIsCrawledAfterAndStruck()
+    public void ACrawlingPlayerUnderCoverIsCrawledAfterStruckAndLeftWhenDead()
     {
         var (level, ai) = Host.Spawn();
+        Photon.Pun.PhotonNetwork.InRoom = Photon.Pun.PhotonNetwork.IsMasterClient = true;
         var p = level.Player;
         Host.Face(p, ai, 4f);
         Assert.True(Host.Run(5f, () => ai.state == State.Rage));
@@ -117,6 +118,13 @@ public class LifeTests
         var seen = Watch(ai, 40f, () => p.playerHealth.health < 100);
         Assert.Contains(State.Crawl, seen);
         Assert.Equal(State.Crawl, ai.state);
+        Assert.InRange(ai.model.localRotation.eulerAngles.x, 15f, 95f);   // lying along the floor
+        Assert.True(ai.head.position.y < 1f);
         Assert.Equal(100 - Plugin.HitDamage.Value, p.playerHealth.health);
+        Assert.True(Vector3.Dot(p.tumble.lastForce, ai.transform.position - p.transform.position) > 0f);   // pulled out, toward him
+        // Knocked over, the player is out of reach: he pulls back, chases and digs in again.
+        Assert.Equal(State.Cooldown, Watch(ai, 60f, () => p.deadSet && ai.state != State.Crawl)[^1]);
+        Assert.Equal(new[] { "ShyGuy_CrawlRPC", "ShyGuy_RetractRPC" },
+            Photon.Pun.PhotonNetwork.Sent.Select(s => s.method).Where(m => m.Contains("Crawl") || m.Contains("Retract")).Distinct());
     }
 }

@@ -38,24 +38,6 @@ public class PresenceTests
     }
 
     [Fact]
-    public void CrawlingHeLiesAlongTheFloor()
-    {
-        var (level, ai) = Host.Spawn();
-        var p = level.Player;
-        Host.Face(p, ai, 4f);
-        Assert.True(Host.Run(5f, () => ai.state == State.Rage));
-        p.transform.position = level.Shelf.position + new Vector3(0f, 0f, 1.5f);
-        Host.Run(0.1f);
-        p.isCrawling = true;
-        p.transform.position = level.Shelf.position + new Vector3(0f, 0f, -0.2f);
-        Assert.True(Host.Run(40f, () => ai.state == State.Crawl));
-        Host.Run(1f);
-        float pitch = ai.model.localRotation.eulerAngles.x;
-        Assert.InRange(pitch, 15f, 95f);
-        Assert.True(ai.head.position.y < 1f);
-    }
-
-    [Fact]
     public void AHurtFlashesHisOwnMaterialsRed()
     {
         var (_, ai) = Host.Spawn();
