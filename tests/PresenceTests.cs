@@ -27,6 +27,7 @@ public class PresenceTests
         Assert.True(Host.Run(5f, () => ai.state == State.Rage));
         Host.Run(0.1f);
         Assert.Equal("panicstart", Playing(ai));
+        Assert.Equal(Time.time, SemiFunc.DoNotLookShownAt);   // the target is told not to look
         Assert.True(Host.Run(2f, () => Playing(ai) == "panic"));
         Assert.True(Quaternion.Angle(jaw, bones["lowerjaw"].localRotation) > 30f);
         Assert.True(Host.Run(Plugin.RageSeconds.Value, () => ai.state == State.Chase));

@@ -62,7 +62,6 @@ public class ReactionTests
     {
         var (level, ai) = Host.Spawn();
         PhotonNetwork.InRoom = PhotonNetwork.IsMasterClient = true;
-        PhotonNetwork.Sent.Clear();
         Host.Face(level.Player, ai, 2f);
         Assert.True(Host.Run(30f, () => level.Player.playerHealth.health < 100));
         var sent = PhotonNetwork.Sent.Select(s => (s.method, s.target)).ToList();
@@ -76,7 +75,6 @@ public class ReactionTests
     {
         var (level, ai) = Host.Spawn();
         PhotonNetwork.InRoom = true;
-        PhotonNetwork.Sent.Clear();
         ai.ShyGuy_StateRPC((int)State.Chase, (int)State.Rage, new PhotonMessageInfo(new Player(3, false)));
         Assert.Equal(State.Idle, ai.state);
         ai.ShyGuy_StateRPC((int)State.Sit, (int)State.Idle, new PhotonMessageInfo(new Player(1, true)));

@@ -19,6 +19,7 @@ public class Level
     {
         SceneManager.LoadScene("Level");
         PhotonNetwork.InRoom = PhotonNetwork.IsMasterClient = false;
+        PhotonNetwork.Sent.Clear();
         var level = new Level();
         Box("Floor", null, new Vector3(0f, -0.5f, 0f), new Vector3(60f, 1f, 60f));
         for (int i = 0; i < 8; i++)

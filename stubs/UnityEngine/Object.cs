@@ -171,7 +171,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>()
         {
             for (var t = transform; t; t = t.parentT)
-                if (t.gameObject.GetComponent<T>() is T found && (found as Object ?? this)) return found;
+                if (t.gameObject.GetComponent<T>() is T found) return found;
             return default;
         }
 
