@@ -82,9 +82,8 @@ namespace UnityEngine
         {
             get
             {
-                var half = Vector3.one * radius;
                 float along = Math.Max(height * 0.5f, radius);
-                half = direction == 0 ? new Vector3(along, radius, radius) : direction == 1 ? new Vector3(radius, along, radius) : new Vector3(radius, radius, along);
+                var half = direction == 0 ? new Vector3(along, radius, radius) : direction == 1 ? new Vector3(radius, along, radius) : new Vector3(radius, radius, along);
                 return (center, half);
             }
         }
