@@ -68,7 +68,7 @@ public class ModelTests
         mesh.SetTriangles(new[] { 0, 2, 1 }, 0);
         mesh.boneWeights = new[] { new BoneWeight { boneIndex0 = 0, weight0 = 1 }, new BoneWeight { boneIndex0 = 1, weight0 = 1 }, new BoneWeight { boneIndex0 = 1, weight0 = 1 } };
         var smooth = MeshEnhance.Subdivide(mesh);
-        int mid = Enumerable.Range(0, smooth.vertexCount).Single(i => Math.Abs(smooth.vertices[i].x - 1f) < 1e-4f && Math.Abs(smooth.vertices[i].z) < 1e-4f);
+        int mid = Enumerable.Range(0, smooth.vertices.Length).Single(i => Math.Abs(smooth.vertices[i].x - 1f) < 1e-4f && Math.Abs(smooth.vertices[i].z) < 1e-4f);
         Assert.True(smooth.vertices[mid].y > 0.1f);
         var w = smooth.boneWeights[mid];
         Assert.Equal((1, 0.5f, 0.5f), (w.boneIndex0 + w.boneIndex1, w.weight0, w.weight1));

@@ -147,7 +147,6 @@ namespace UnityEngine
         }
 
         public bool IsPlaying(string name) => this[name]?.playing == true;
-        public bool Play(string name) => CrossFade(name, 0f);
         public bool CrossFade(string name, float fadeLength)
         {
             var state = this[name];

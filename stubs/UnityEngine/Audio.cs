@@ -81,7 +81,7 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.Networking
 {
-    public class AsyncOperation { public bool isDone => true; }
+    public class AsyncOperation { }
 
     public class DownloadHandlerAudioClip
     {

@@ -32,7 +32,6 @@ namespace UnityEngine
         public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public Bounds bounds { get; set; }
-        public int vertexCount => verts.Length;
         public int[] triangles => subMeshes.SelectMany(s => s).ToArray();
         public int subMeshCount
         {
@@ -212,8 +211,6 @@ namespace UnityEngine
         public void SetFloat(string p, float f) => values[p] = f;
         public void SetFloat(int id, float f) => SetFloat(Shader.NameOf(id), f);
         public void EnableKeyword(string k) => keywords.Add(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
-        public Texture GetTexture(string p) => values.TryGetValue(p, out var v) ? v as Texture : null;
         public Color GetColor(string p) => values.TryGetValue(p, out var v) && v is Color c ? c : default;
         public float GetFloat(string p) => values.TryGetValue(p, out var v) && v is float f ? f : 0f;
     }

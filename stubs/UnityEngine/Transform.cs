@@ -17,8 +17,6 @@ namespace UnityEngine
         public Vector3 localScale { get => localScl; set => localScl = value; }
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root => parentT ? parentT.root : this;
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Matrix4x4 localToWorldMatrix =>
