@@ -720,7 +720,7 @@ namespace ShyGuy
                     // Reached when his head is within 0.6 m of the player on the flat.
                     bool reached = player && head && FlatDistance(head.position, player.transform.position) < 0.6f;
                     bool blocked = WallAhead();
-                    if (!reached && !blocked && slide < MaxCrawl)
+                    if (!reached && !blocked && slide < crawlDistance)
                     {
                         slide += Time.deltaTime * CrawlSpeed;
                         crawlStopped = false;
@@ -1232,13 +1232,13 @@ namespace ShyGuy
         {
             if (!p || !p.playerHealth) return false;
             int damage = Plugin.InstantKill.Value ? 9999 : Plugin.HitDamage.Value;
-            p.playerHealth.HurtOther(damage, Vector3.zero, false, SemiFunc.EnemyGetIndex(enemy));
             bool survived = p.playerHealth.health > damage;
+            p.playerHealth.HurtOther(damage, Vector3.zero, false, SemiFunc.EnemyGetIndex(enemy));
             if (survived)
                 Knock(p, pull || p.isCrawling || p.transform.position.y > Feet().y + 0.5f);
 
             if (SemiFunc.IsMultiplayer())
-                photonView.RPC("ShyGuy_HitRPC", RpcTarget.All);
+                photonView.RPC("ShyGuy_HitRPC", RpcTarget.Others);
             HitEffects();
             // True only when the knock is actually applied, which needs a force above 0.
             return survived && Plugin.KnockForce.Value > 0f;

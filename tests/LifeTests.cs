@@ -44,10 +44,11 @@ public class LifeTests
     {
         var (level, ai) = Host.Spawn();
         var p = level.Player;
+        p.playerHealth.health = Plugin.HitDamage.Value + 1;   // the first hit leaves him 1
         Host.Face(p, ai, 4f);
-        var seen = Watch(ai, 30f, () => p.playerHealth.health < 100, () => global::Level.LookAt(p, ai.head.position));
+        var seen = Watch(ai, 30f, () => p.playerHealth.health == 1, () => global::Level.LookAt(p, ai.head.position));
         Assert.Equal(new[] { State.Idle, State.Rage, State.Chase, State.Attack }, seen.Take(4));
-        Assert.Equal(100 - Plugin.HitDamage.Value, p.playerHealth.health);
+        Assert.Equal(State.Recover, seen[^1]);
         Assert.True(p.isTumbling);
         Assert.Equal(Plugin.KnockForce.Value, p.tumble.lastForce.magnitude, 1);
         seen = Watch(ai, 60f, () => ai.state == State.GetUp);

@@ -67,7 +67,8 @@ public class ReactionTests
         var sent = PhotonNetwork.Sent.Select(s => (s.method, s.target)).ToList();
         Assert.Contains(PhotonNetwork.Sent, s => s.method == "ShyGuy_StateRPC" && (int)s.args[0] == (int)State.Rage && (int)s.args[1] == (int)State.Idle);
         Assert.Contains(PhotonNetwork.Sent, s => s.method == "ShyGuy_TargetsRPC" && ((int[])s.args[0]).SequenceEqual(new[] { 1 }));
-        Assert.Contains(("ShyGuy_HitRPC", RpcTarget.All), sent);
+        Assert.Contains(("ShyGuy_HitRPC", RpcTarget.Others), sent);
+        Assert.Single(ai.sting.OneShots, ShyAssets.Hit);
     }
 
     [Fact]
@@ -79,7 +80,12 @@ public class ReactionTests
         Assert.Equal(State.Idle, ai.state);
         ai.ShyGuy_StateRPC((int)State.Sit, (int)State.Idle, new PhotonMessageInfo(new Player(1, true)));
         Assert.Equal(State.Sit, ai.state);
-        ai.ShyGuy_StateRPC((int)State.Idle, (int)State.Sit, new PhotonMessageInfo(new Player(1, true)));
+        ai.ShyGuy_StateRPC((int)State.Crawl, (int)State.Sit, new PhotonMessageInfo(new Player(1, true)));
+        ai.ShyGuy_CrawlRPC(0.5f, new PhotonMessageInfo(new Player(1, true)));
+        Host.Run(4f);
+        Assert.InRange(Vector3.Dot(ai.model.position - ai.transform.position, ai.transform.forward), 0.4f, 0.55f);   // slid as far as the master's reach
+        ai.ShyGuy_StateRPC((int)State.Idle, (int)State.Crawl, new PhotonMessageInfo(new Player(1, true)));
+        Host.Run(1f);
         Host.Face(level.Player, ai, 4f);
         Assert.True(Host.Run(5f, () => PhotonNetwork.Sent.Any(s => s.method == "ShyGuy_SeenRPC")));
         Assert.Contains(PhotonNetwork.Sent, s => s.method == "ShyGuy_SeenRPC" && s.target == RpcTarget.MasterClient && (int)s.args[0] == 1);
