@@ -1,6 +1,7 @@
-// The host's part for the tests: the plugins loaded once as BepInEx does (with a hand-edited,
-// out-of-range Health in the settings file), a fresh stand-in level per test with its director
-// awake, the Shy Guy spawned from his registered setup, and frames run until something happens.
+// The host's part for the tests: the plugins loaded once as BepInEx does (with a hand-edited
+// settings file: Health out of its range, HitDamage out of its type's), a fresh stand-in level per
+// test with its director awake, the Shy Guy spawned from his registered setup, and frames run until
+// something happens.
 using System;
 using System.IO;
 using System.Linq;
@@ -23,7 +24,7 @@ static class Host
     {
         Paths.GameRootPath = Root;
         Directory.CreateDirectory(Paths.ConfigPath);
-        File.WriteAllText(ConfigFile, "[Shy Guy]\nHealth = 10\n");
+        File.WriteAllText(ConfigFile, "[Shy Guy]\nHealth = 10\nHitDamage = 99999999999\n");
         Chainloader.Load(typeof(REPOLib.Plugin), typeof(Plugin));
     }
 

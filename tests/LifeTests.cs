@@ -30,6 +30,12 @@ public class LifeTests
         Assert.True(Vector3.Distance(ai.transform.position, Vector3.zero) >= 10f);
         var seen = Watch(ai, 60f, () => ai.state == State.Roam && ai.GetComponent<Enemy>().NavMeshAgent.AgentVelocity.magnitude > 1f);
         Assert.Equal(State.Roam, seen[^1]);
+        var body = ai.GetComponent<Enemy>().Rigidbody;
+        for (int roam = 0; roam < 2; roam++)   // each roam ends on arrival, not when the stall timer runs out
+        {
+            Assert.True(Host.Run(60f, () => ai.state == State.Roam));
+            Assert.True(Host.Run(20f, () => ai.state != State.Roam) && body.notMovingTimer < 1f);
+        }
         var parent = ai.GetComponentInParent<EnemyParent>();
         parent.SpawnedTimer = 0.05f;
         Assert.True(Host.Run(1f, () => !ai.gameObject.activeInHierarchy));

@@ -48,13 +48,21 @@ public class ReactionTests
     }
 
     [Fact]
-    public void KilledHePlaysHisDeathSoundAndDespawns()
+    public void KilledHePlaysHisDeathSoundAndDespawnsThenComesBackAtFullHealth()
     {
         var (_, ai) = Host.Spawn();
         var health = ai.GetComponent<EnemyHealth>();
-        health.Hurt(health.health, Vector3.forward);
-        Assert.Contains(Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None), s => s.clip == ShyAssets.Killed && s.isPlaying);
-        Assert.False(ai.gameObject.activeInHierarchy);
+        var parent = ai.GetComponentInParent<EnemyParent>();
+        for (int life = 0; life < 2; life++)
+        {
+            health.Hurt(health.health - 1, Vector3.forward);
+            Assert.True(ai.gameObject.activeInHierarchy);
+            health.Hurt(1, Vector3.forward);
+            Assert.Contains(Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None), s => s.clip == ShyAssets.Killed && s.isPlaying);
+            Assert.False(ai.gameObject.activeInHierarchy);
+            parent.DespawnedTimer = 0.05f;
+            Assert.True(Host.Run(1f, () => ai.gameObject.activeInHierarchy));
+        }
     }
 
     [Fact]

@@ -21,6 +21,7 @@ public class StartTests
         Assert.Contains("## How much damage it takes to kill him.\n# Setting type: Int32\n# Default value: 600\n# Acceptable value range: From 50 to 5000\nHealth = 50\n", text);
         Assert.Equal(50, Plugin.Health.Value);
         Assert.Equal(7.5f, Plugin.ChaseSpeed.Value);
+        Assert.Equal(30, Plugin.HitDamage.Value);
         Assert.True(Host.Logged("[Info:ShyGuy] ShyGuy 1.0.1 loaded."));
         Assert.Contains(Harmony.GetPatchInfo(AccessTools.Method(typeof(EnemyDirector), "AmountSetup")).Postfixes, p => p.owner == Plugin.Guid);
     }

@@ -99,6 +99,7 @@ public class EnemyParent : MonoBehaviour
         EnableObject.SetActive(true);
         SpawnedTimer = Random.Range(SpawnedTimeMin, SpawnedTimeMax);
         Enemy.CurrentState = EnemyState.Spawn;
+        if (Enemy.Health) Enemy.Health.Restore();
         Enemy.GetComponent<EnemyStateSpawn>().OnSpawn.Invoke();
     }
 
@@ -203,7 +204,8 @@ public class EnemyStateInvestigate : MonoBehaviour { public UnityEvent onInvesti
 /// <summary>The game's hurt flow, and the red flash on the materials it lists.</summary>
 public class EnemyHealth : MonoBehaviour
 {
-    public int health = 100;
+    /// <summary>His full health; what is left is healthCurrent, restored whenever he spawns.</summary>
+    public int health = 100, healthCurrent;
     public bool impactHurt;
     public int impactLightDamage, impactMediumDamage, impactHeavyDamage;
     public Transform meshParent;
@@ -216,13 +218,19 @@ public class EnemyHealth : MonoBehaviour
     public void Hurt(int damage, Vector3 direction)
     {
         if (dead) return;
-        health -= damage;
+        healthCurrent -= damage;
         flash = 1f;
         onHurt.Invoke();
-        if (health > 0) return;
+        if (healthCurrent > 0) return;
         dead = true;
         onDeathStart.Invoke();
         onDeath.Invoke();
+    }
+
+    internal void Restore()
+    {
+        healthCurrent = health;
+        dead = false;
     }
 
     /// <summary>Host: an object thrown by a player hits the enemy.</summary>

@@ -196,7 +196,7 @@ namespace BepInEx.Configuration
             if (saved.TryGetValue((section, key), out var text))
             {
                 try { entry.Boxed = Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
-                catch (FormatException) { }
+                catch (Exception e) when (e is FormatException or OverflowException) { }
             }
             entries.Add(entry);
             entry.Value = (T)entry.Boxed;

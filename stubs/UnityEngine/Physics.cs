@@ -1,6 +1,6 @@
 // Stand-in for the engine's physics queries, cameras, lights and navigation. Nothing is simulated:
 // colliders are shapes that rays are tested against, a rigidbody holds its settings, and the
-// navigation mesh is the open floor of the stand-in level.
+// navigation mesh is the tops of the level's colliders.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -172,11 +172,15 @@ namespace UnityEngine.AI
 
     public static class NavMesh
     {
-        // The stand-in level is open floor, walkable everywhere.
+        // The walkable surface nearest the point straight below or above it within maxDistance:
+        // the top of a level collider, found with the physics stand-in's ray queries.
         public static bool SamplePosition(Vector3 source, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = source };
-            return true;
+            var hits = new RaycastHit[64];
+            int count = Physics.RaycastNonAlloc(source + Vector3.up * maxDistance, Vector3.down, hits, maxDistance * 2f,
+                LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore);
+            hit = new NavMeshHit { position = hits.Take(count).OrderBy(h => Mathf.Abs(h.point.y - source.y)).FirstOrDefault().point };
+            return count > 0;
         }
     }
 }
