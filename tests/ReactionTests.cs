@@ -84,15 +84,16 @@ public class ReactionTests
     {
         var (level, ai) = Host.Spawn();
         PhotonNetwork.InRoom = true;
+        var master = new PhotonMessageInfo(new Player(1, true));
         ai.ShyGuy_StateRPC((int)State.Chase, (int)State.Rage, new PhotonMessageInfo(new Player(3, false)));
         Assert.Equal(State.Idle, ai.state);
-        ai.ShyGuy_StateRPC((int)State.Sit, (int)State.Idle, new PhotonMessageInfo(new Player(1, true)));
+        ai.ShyGuy_StateRPC((int)State.Sit, (int)State.Idle, master);
         Assert.Equal(State.Sit, ai.state);
-        ai.ShyGuy_StateRPC((int)State.Crawl, (int)State.Sit, new PhotonMessageInfo(new Player(1, true)));
-        ai.ShyGuy_CrawlRPC(0.5f, new PhotonMessageInfo(new Player(1, true)));
+        ai.ShyGuy_StateRPC((int)State.Crawl, (int)State.Sit, master);
+        ai.ShyGuy_CrawlRPC(0.5f, master);
         Host.Run(4f);
         Assert.InRange(Vector3.Dot(ai.model.position - ai.transform.position, ai.transform.forward), 0.4f, 0.55f);   // slid as far as the master's reach
-        ai.ShyGuy_StateRPC((int)State.Idle, (int)State.Crawl, new PhotonMessageInfo(new Player(1, true)));
+        ai.ShyGuy_StateRPC((int)State.Idle, (int)State.Crawl, master);
         Host.Run(1f);
         Host.Face(level.Player, ai, 4f);
         Assert.True(Host.Run(5f, () => PhotonNetwork.Sent.Any(s => s.method == "ShyGuy_SeenRPC")));
