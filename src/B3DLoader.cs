@@ -263,7 +263,8 @@ public static class B3DLoader
             return r;
         }
 
-        // Per-vertex weights, normalised over the four strongest bones (Unity limit).
+        // Per-vertex weights, normalised over the four strongest bones (Unity limit);
+        // a vertex no bone weighs rides the first bone, so it keeps its place.
         var wlist = new List<(int, float)>[verts.Count];
         foreach (var n in bones)
             foreach (var (v, w) in n.Weights)
@@ -273,7 +274,7 @@ public static class B3DLoader
         for (int i = 0; i < wlist.Length; i++)
         {
             var ws = wlist[i];
-            if (ws == null || ws.Count == 0) { bw[i] = new BoneWeight { boneIndex0 = 0, weight0 = 0 }; continue; }
+            if (ws == null || ws.Count == 0) { bw[i] = new BoneWeight { boneIndex0 = 0, weight0 = 1 }; continue; }
             ws.Sort((a, b) => b.Item2.CompareTo(a.Item2));
             float sum = 0;
             for (int k = 0; k < ws.Count && k < 4; k++) sum += ws[k].Item2;

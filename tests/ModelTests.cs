@@ -35,15 +35,33 @@ public class ModelTests
         Assert.True(Math.Abs(foot.position.z - z0) > 1f);
     }
 
+    static byte[] File(params byte[][] chunks) => Encoding.ASCII.GetBytes("BB3D")
+        .Concat(BitConverter.GetBytes(4 + chunks.Sum(c => c.Length))).Concat(BitConverter.GetBytes(1)).Concat(chunks.SelectMany(c => c)).ToArray();
+    static byte[] Head(string tag, int length) => Encoding.ASCII.GetBytes(tag).Concat(BitConverter.GetBytes(length)).ToArray();
+    static byte[] Chunk(string tag, params byte[][] body) => Head(tag, body.Sum(b => b.Length)).Concat(body.SelectMany(b => b)).ToArray();
+    static byte[] Ints(params int[] values) => values.SelectMany(BitConverter.GetBytes).ToArray();
+    static byte[] Floats(params float[] values) => values.SelectMany(BitConverter.GetBytes).ToArray();
+
     [Fact]
     public void B3DRefusesAForeignFileOneWithNoMeshAndAChunkPastTheEnd()
     {
-        byte[] File(params byte[][] chunks) => Encoding.ASCII.GetBytes("BB3D")
-            .Concat(BitConverter.GetBytes(4 + chunks.Sum(c => c.Length))).Concat(BitConverter.GetBytes(1)).Concat(chunks.SelectMany(c => c)).ToArray();
-        byte[] Chunk(string tag, int length) => Encoding.ASCII.GetBytes(tag).Concat(BitConverter.GetBytes(length)).ToArray();
         Assert.Equal("Not a B3D file.", Assert.Throws<InvalidDataException>(() => B3DLoader.Load(Encoding.ASCII.GetBytes("OggS0000"), "x")).Message);
-        Assert.Equal("B3D has no mesh.", Assert.Throws<InvalidDataException>(() => B3DLoader.Load(File(Chunk("TEXS", 0)), "x")).Message);
-        Assert.Equal("B3D chunk length out of range.", Assert.Throws<InvalidDataException>(() => B3DLoader.Load(File(Chunk("NODE", 999)), "x")).Message);
+        Assert.Equal("B3D has no mesh.", Assert.Throws<InvalidDataException>(() => B3DLoader.Load(File(Head("TEXS", 0)), "x")).Message);
+        Assert.Equal("B3D chunk length out of range.", Assert.Throws<InvalidDataException>(() => B3DLoader.Load(File(Head("NODE", 999)), "x")).Message);
+    }
+
+    [Fact]
+    public void AVertexThatNoBoneWeighsKeepsItsPlace()
+    {
+        Host.Level();
+        byte[] Node(string name, params byte[][] body) =>
+            Chunk("NODE", new[] { Encoding.ASCII.GetBytes(name + "\0"), Floats(0, 0, 0, 1, 1, 1, 1, 0, 0, 0) }.Concat(body).ToArray());
+        var r = B3DLoader.Load(File(Node("root",
+            Chunk("MESH", Ints(-1), Chunk("VRTS", Ints(0, 0, 0), Floats(1, 2, 3, 4, 5, 6, 7, 8, 9)), Chunk("TRIS", Ints(-1, 0, 1, 2))),
+            Node("bone", Chunk("BONE", Ints(0), Floats(1))))), "x");
+        var baked = new Mesh();
+        r.Renderer.BakeMesh(baked);
+        Assert.All(baked.vertices.Zip(r.Mesh.vertices), p => Assert.True(Vector3.Distance(p.First, p.Second) < 1e-4f));
     }
 
     [Fact]
