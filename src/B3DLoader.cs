@@ -304,12 +304,12 @@ public static class B3DLoader
 
         var skin = new GameObject(name + " Skin");
         skin.transform.SetParent(meshSpace, false);
-        var r2 = skin.AddComponent<SkinnedMeshRenderer>();
-        r2.sharedMesh = mesh;
-        r2.bones = bonesT;
-        r2.rootBone = bones.Count > 0 ? FindTopBone(bones) : meshSpace;
-        r2.updateWhenOffscreen = true;
-        r.Renderer = r2;
+        var skinRenderer = skin.AddComponent<SkinnedMeshRenderer>();
+        skinRenderer.sharedMesh = mesh;
+        skinRenderer.bones = bonesT;
+        skinRenderer.rootBone = bones.Count > 0 ? FindTopBone(bones) : meshSpace;
+        skinRenderer.updateWhenOffscreen = true;
+        r.Renderer = skinRenderer;
         r.Mesh = mesh;
 
         // Legacy animation: one looping clip per sequence.

@@ -355,20 +355,20 @@ namespace ShyGuy
         // -------------------------------------------------------------------------
         void ApplyBodyPhysics()
         {
-            var rb0 = enemy && enemy.Rigidbody ? enemy.Rigidbody.GetComponent<Rigidbody>() : null;
-            if (!rb0) return;
+            var rb = enemy && enemy.Rigidbody ? enemy.Rigidbody.GetComponent<Rigidbody>() : null;
+            if (!rb) return;
 
             // Floored at 0.1 so the tensor never becomes zero.
-            float m = Mathf.Max(0.1f, rb0.mass);
+            float m = Mathf.Max(0.1f, rb.mass);
             float r = 0.45f, len = 2.0f;
-            rb0.automaticCenterOfMass = false;
-            rb0.centerOfMass = Vector3.zero;
-            rb0.automaticInertiaTensor = false;
-            rb0.inertiaTensorRotation = Quaternion.identity;
+            rb.automaticCenterOfMass = false;
+            rb.centerOfMass = Vector3.zero;
+            rb.automaticInertiaTensor = false;
+            rb.inertiaTensorRotation = Quaternion.identity;
             // Fixed tensor of a solid cylinder, radius 0.45 and length 2, standing on the Y axis.
             // For mass 1 that is about 0.384 across X and Z and 0.101 about Y, so tipping resists
             // far more than turning.
-            rb0.inertiaTensor = new Vector3(
+            rb.inertiaTensor = new Vector3(
                 m * (3f * r * r + len * len) / 12f,
                 0.5f * m * r * r,
                 m * (3f * r * r + len * len) / 12f);
@@ -384,8 +384,8 @@ namespace ShyGuy
             float want;
             if (Plugin.Size.Value > 0f)
             {
-                // Relative to a 2.4 m reference height.
-                want = 2.4f * Plugin.Size.Value / Mathf.Max(0.01f, restHeight);
+                // Relative to the height he was designed at.
+                want = ShyBuilder.OriginalHeight * Plugin.Size.Value / Mathf.Max(0.01f, restHeight);
             }
             else
             {
