@@ -1571,7 +1571,7 @@ namespace ShyGuy
                 if (!anim.IsPlaying(move))
                     Play(move, 0.35f);
                 if (moving)
-                    anim["walk2"].speed = CycleSpeed("walk2", walkStride, 1.2f);
+                    anim["walk2"].speed = CycleSpeed("walk2", walkStride, Plugin.WalkSpeed.Value);
             }
 
             // Run cycle matched to his speed over the ground.
